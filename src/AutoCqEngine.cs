@@ -912,7 +912,7 @@ namespace JtdxAutoCq {
             if (finishing) return "Время сеанса вышло. AutoCQ заканчивает текущую связь и очередь.";
             if (Monitoring) {
                 var target = monitorTargets.Eligibility(call);
-                if (target == MonitorEligibility.None) return "Станция не входит в цели мониторинга.";
+                if (target == MonitorEligibility.Outside) return "Станция не входит в цели мониторинга.";
                 if (target == MonitorEligibility.Worked) return "Цель уже выполнена на этом диапазоне. Включено ограничение «Одна связь на цель на диапазоне».";
                 if (!IsMonitorMessage(row, now)) return "Для мониторинга нужно свежее CQ, 73, RRR или RR73.";
             } else if (manualCq != call) {

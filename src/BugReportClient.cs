@@ -330,6 +330,53 @@ namespace JtdxAutoCq
             }
         }
 
+    /// <summary>
+    /// Sends diagnostics to the report site and builds the GitHub draft.
+    /// </summary>
+    static class BugReportClient
+        {
+        const string Issues = "https://github.com/zenvera/jtdx-autocq/issues/new";
+
+        /// <summary>
+        /// AUTOCQ_REPORTS_URL, when set, points reports at another server.
+        /// </summary>
+        internal static string Endpoint
+            {
+            get { return Environment.GetEnvironmentVariable("AUTOCQ_REPORTS_URL") ?? "https://zenvera.com/api/autocq/reports"; }
+            }
+
+        /// <summary>
+        /// Failures arrive as WebException, with the response for an HTTP error status. The
+        /// receipt is the report's own number.
+        /// </summary>
+        internal static string Send(BugReportData report, string endpoint)
+            {
+            byte[] body = report.Encode();
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(endpoint);
+            request.Method = "POST";
+            request.ContentType = "application/json; charset=utf-8";
+            request.UserAgent = "AutoCQ/" + report.AutoCqVersion;
+            request.Timeout = 30000;
+            request.ContentLength = body.Length;
+            using (Stream output = request.GetRequestStream()) output.Write(body, 0, body.Length);
+            using (request.GetResponse()) return report.Number;
+            }
+
+        internal static string IssueBody(string description, string version, string number)
+            {
+            return "## Что произошло\n\n" + description.Trim() + "\n\n## Диагностика\n\n- AutoCQ " + version + "\n- Номер отчёта: " + number + "\n";
+            }
+
+        /// <summary>
+        /// Null when the address would be too long for a browser to open.
+        /// </summary>
+        internal static string DraftUrl(string title, string body)
+            {
+            string url = Issues + "?title=" + Uri.EscapeDataString(title) + "&body=" + Uri.EscapeDataString(body);
+            return url.Length > 8000 ? null : url;
+            }
+        }
+
     public sealed class BugReportDialog : Form
         {
         readonly TextBox subject = new TextBox();
@@ -344,6 +391,15 @@ namespace JtdxAutoCq
         BugReportData data, supportReport;
         string githubNumber, supportNumber;
         bool sending;
+
+        /// <summary>
+        /// The snapshot is collected once the dialog is shown, so the window opens at once.
+        /// </summary>
+        internal BugReportDialog(BugReportCapture capture)
+            : this(capture.Data, false)
+            {
+            Shown += new BugReportCollector { form = this, capture = capture }.Collect;
+            }
 
         BugReportDialog(BugReportData frame, bool demo)
             {

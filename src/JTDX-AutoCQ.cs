@@ -1,4 +1,4 @@
-using System;using System.IO;using System.IO.MemoryMapped;using System.Diagnostics;using System.Security.Principal;using System.Security.AccessControl;
+using System;using System.IO;using System.IO.MemoryMappedFiles;using System.Diagnostics;using System.Security.Principal;using System.Security.AccessControl;
 using System.Text;using System.Text.RegularExpressions;using System.Collections.Generic;using System.Linq;using System.Timers;using System.Threading;using System.Drawing;using System.Drawing.Text;
 using System.Windows.Forms;using System.Xml;using System.Runtime.Serialization.Json;using System.IO.Compression;
 namespace JtdxAutoCq{

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -8,6 +9,31 @@ using System.Threading.Tasks;
 
 namespace JtdxAutoCq
 {
+    // Одна связь основного журнала: позывной корреспондента, свой позывной, диапазон, режим и время.
+    internal sealed class LogbookQso
+    {
+        internal string Call, Station, Band, Mode;
+        internal DateTime? StartedUtc, EndedUtc;
+
+        /// <summary>
+        /// Reads an ADIF date (yyyyMMdd) and time (HHmm or HHmmss) as UTC. Null when either is
+        /// empty or malformed.
+        /// </summary>
+        internal static DateTime? ReadUtc(string date, string time)
+        {
+            DateTime day, clock;
+            if (!DateTime.TryParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out day)
+                || !DateTime.TryParseExact(time, new[] { "HHmm", "HHmmss" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out clock))
+                return null;
+            return DateTime.SpecifyKind(day + clock.TimeOfDay, DateTimeKind.Utc);
+        }
+
+        /// <summary>
+        /// A record without a station call belongs to any own call, as JtdxAdif.Worked counts it.
+        /// </summary>
+        internal bool BelongsTo(string ownCall) { return string.IsNullOrEmpty(Station) || Station == ownCall; }
+    }
+
     // Контакты основного журнала оператора: база LogHX (.lhx2) или экспорт ADIF (.adi, .adif).
     internal sealed class LogbookHistory
     {

@@ -7,9 +7,10 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
-using System.Reflection.Emit;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
@@ -129,6 +130,136 @@ namespace JtdxAutoCq {
         public UpdateDownloadProgress AtStage(UpdateDownloadStage stage) {
             return new UpdateDownloadProgress(stage, ReceivedBytes, TotalBytes, Elapsed);
         }
+    }
+
+    public sealed class AvailableUpdate {
+        public Version Version;
+        public string Notes;
+        internal string Address, Sha256;
+        internal int Size;
+    }
+
+    public sealed class PreparedUpdate {
+        public Version Version;
+        /// <summary>The extracted release, ready to be copied over the program's folder.</summary>
+        public string Folder;
+    }
+
+    /// <summary>Reads the latest GitHub release, downloads and checks its archive, and starts the installer.</summary>
+    public sealed class UpdateClient {
+        const int MaximumAnswer = 1 << 20, MaximumArchive = 64 << 20;
+        readonly IUpdateTransport transport;
+        public readonly Version CurrentVersion;
+
+        /// <summary>A null transport means the program's own HttpWebRequest transport.</summary>
+        public UpdateClient(string currentVersion, IUpdateTransport transport) {
+            CurrentVersion = Version.Parse(currentVersion);
+            this.transport = transport ?? new WebTransport();
+        }
+
+        /// <summary>AUTOCQ_UPDATES_URL, when set, replaces the GitHub API address.</summary>
+        static string Api { get { return (Environment.GetEnvironmentVariable("AUTOCQ_UPDATES_URL") ?? "https://api.github.com").TrimEnd('/'); } }
+
+#pragma warning disable 0649 // set by DataContractJsonSerializer
+        [DataContract] sealed class Release { [DataMember(Name = "tag_name")] public string Tag; [DataMember(Name = "body")] public string Body; [DataMember(Name = "assets")] public Asset[] Assets; }
+        [DataContract] sealed class Asset { [DataMember(Name = "name")] public string Name; [DataMember(Name = "size")] public long Size; [DataMember(Name = "browser_download_url")] public string Address; [DataMember(Name = "digest")] public string Digest; }
+#pragma warning restore 0649
+
+        /// <summary>The release's zip asset must carry its sha256 digest; anything else is refused.</summary>
+        public AvailableUpdate Check() {
+            Release release;
+            using (var answer = new MemoryStream(transport.Read(Api + "/repos/zenvera/jtdx-autocq/releases/latest", MaximumAnswer)))
+                release = (Release)new DataContractJsonSerializer(typeof(Release)).ReadObject(answer);
+            Version version;
+            Asset archive = (release.Assets ?? new Asset[0]).FirstOrDefault(asset => asset.Name != null && asset.Name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase));
+            if (!Version.TryParse((release.Tag ?? "").TrimStart('v', 'V'), out version) || archive == null || archive.Size <= 0 || archive.Size > MaximumArchive
+                || archive.Digest == null || !Regex.IsMatch(archive.Digest, "^sha256:[0-9a-fA-F]{64}$"))
+                throw new InvalidDataException("Выпуск на GitHub не содержит архива обновления с контрольной суммой.");
+            return new AvailableUpdate { Version = new Version(version.Major, version.Minor, Math.Max(0, version.Build)), Notes = release.Body ?? "", Address = archive.Address, Size = (int)archive.Size, Sha256 = archive.Digest.Substring(7).ToUpperInvariant() };
+        }
+
+        public PreparedUpdate Download(AvailableUpdate release, string directory, Action<UpdateDownloadProgress> progress) {
+            var last = new UpdateDownloadProgress(UpdateDownloadStage.Preparing);
+            progress(last);
+            Directory.CreateDirectory(directory);
+            string archive = Path.Combine(directory, "AutoCQ-" + release.Version.ToString(3) + ".zip"), folder = Path.Combine(directory, "AutoCQ-" + release.Version.ToString(3));
+            transport.Download(release.Address, archive, release.Size, delegate(UpdateDownloadProgress value) { last = value; progress(value); });
+            progress(last.AtStage(UpdateDownloadStage.Verifying));
+            string hash;
+            using (var input = File.OpenRead(archive)) using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "");
+            if (hash != release.Sha256) { File.Delete(archive); throw new InvalidDataException("Контрольная сумма архива не совпала. Файл удалён, повторите загрузку."); }
+            progress(last.AtStage(UpdateDownloadStage.Extracting));
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            System.IO.Compression.ZipFile.ExtractToDirectory(archive, folder);
+            progress(last.AtStage(UpdateDownloadStage.Ready));
+            return new PreparedUpdate { Version = release.Version, Folder = folder };
+        }
+
+        /// <summary>Quotes one argument by the Windows rules: backslashes before a quote and at the end are doubled, quotes escaped.</summary>
+        public static string Quote(string argument) {
+            var result = new StringBuilder("\"");
+            int slashes = 0;
+            foreach (char c in argument) {
+                if (c == '\\') { slashes++; continue; }
+                result.Append('\\', c == '"' ? slashes * 2 + 1 : slashes).Append(c);
+                slashes = 0;
+            }
+            return result.Append('\\', slashes * 2).Append('"').ToString();
+        }
+
+        /// <summary>
+        /// Starts, elevated, a script that waits for this process to end, copies the prepared files
+        /// over the program's folder and starts the program again. A refused elevation is a
+        /// Win32Exception.
+        /// </summary>
+        public static Process LaunchInstaller(PreparedUpdate prepared, string exePath, string jtdxPath, bool demo) {
+            string script = prepared.Folder + "-install.cmd", pid = Process.GetCurrentProcess().Id.ToString(CultureInfo.InvariantCulture);
+            File.WriteAllLines(script, new[] {
+                "@echo off", "chcp 65001 >nul",
+                ":wait", "tasklist /FI \"PID eq " + pid + "\" | find \" " + pid + " \" >nul && (timeout /t 1 /nobreak >nul & goto wait)",
+                "xcopy \"" + prepared.Folder + "\" \"" + Path.GetDirectoryName(exePath) + "\" /E /Y /I /Q >nul",
+                "start \"\" " + Quote(exePath) + " --jtdx " + Quote(jtdxPath) + (demo ? " --demo" : "")
+            }, new UTF8Encoding(false));
+            return Process.Start(new ProcessStartInfo("cmd.exe", "/c " + Quote(script)) { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden });
+        }
+
+        /// <summary>HttpWebRequest, so network failures arrive as WebException.</summary>
+        sealed class WebTransport : IUpdateTransport {
+            static HttpWebResponse Open(string url) {
+                var request = (HttpWebRequest)WebRequest.Create(url);
+                // GitHub's API refuses requests without a user agent.
+                request.UserAgent = AppBrand.Name; request.Accept = "application/vnd.github+json, application/octet-stream"; request.Timeout = 30000;
+                return (HttpWebResponse)request.GetResponse();
+            }
+            static void Copy(Stream input, Stream output, int maximumBytes, long? total, Action<long> received) {
+                if (total > maximumBytes) throw new InvalidDataException("Сервер обновлений прислал слишком большой ответ.");
+                var buffer = new byte[81920]; long count = 0; int read;
+                while ((read = input.Read(buffer, 0, buffer.Length)) > 0) {
+                    count += read;
+                    if (count > maximumBytes) throw new InvalidDataException("Сервер обновлений прислал слишком большой ответ.");
+                    output.Write(buffer, 0, read); received(count);
+                }
+            }
+            public byte[] Read(string url, int maximumBytes) {
+                using (var response = Open(url)) using (var input = response.GetResponseStream()) using (var output = new MemoryStream()) {
+                    Copy(input, output, maximumBytes, null, delegate { });
+                    return output.ToArray();
+                }
+            }
+            public void Download(string url, string file, int maximumBytes, Action<UpdateDownloadProgress> progress) {
+                var clock = Stopwatch.StartNew();
+                progress(new UpdateDownloadProgress(UpdateDownloadStage.Connecting));
+                using (var response = Open(url)) using (var input = response.GetResponseStream()) using (var output = File.Create(file)) {
+                    long? total = response.ContentLength >= 0 ? response.ContentLength : (long?)null;
+                    progress(new UpdateDownloadProgress(UpdateDownloadStage.Downloading, 0, total, clock.Elapsed));
+                    Copy(input, output, maximumBytes, total, delegate(long count) { progress(new UpdateDownloadProgress(UpdateDownloadStage.Downloading, count, total, clock.Elapsed)); });
+                }
+            }
+        }
+    }
+
+    /// <summary>The download bar of UpdateDialog: Value from 0 to 100, Continuous style.</summary>
+    public sealed class DownloadProgressBar : ProgressBar {
     }
 
     public sealed class UpdateDialog : Form {
