@@ -176,11 +176,12 @@ namespace JtdxAutoCq {
             header.BackColor=Navy;
             Controls.Add(header);
             if (Icon!=null){
-                var logo=new PictureBox{Image=Icon.ToBitmap(),SizeMode=PictureBoxSizeMode.Zoom};
+                var image=Icon.ToBitmap();var logo=new PictureBox{Image=image,SizeMode=PictureBoxSizeMode.Zoom};
                 logo.SetBounds(22,14,48,48);
                 header.Controls.Add(logo);
-                // The logo bitmap belongs to this form and is disposed with it.
-                Disposed+=delegate {logo.Image.Dispose(); };
+                // The logo bitmap belongs to this form and is disposed with it. Mono's PictureBox
+                // forgets its Image when disposed, so the bitmap is kept here.
+                Disposed+=delegate {image.Dispose(); };
             }
             heading.Text="AutoCQ";
             heading.Font=new Font("Segoe UI Semibold",22F);

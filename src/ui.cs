@@ -54,11 +54,12 @@ public sealed class AboutDialog : Form {
       BrandUi.ApplyIcon(this);
       Panel header = new Panel { BackColor = Color.FromArgb(17, 31, 53) };
       header.SetBounds(0, 0, 600, 120); Controls.Add(header);
-      PictureBox logo = new PictureBox { Image = Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom };
+      Bitmap image = Icon.ToBitmap();
+      PictureBox logo = new PictureBox { Image = image, SizeMode = PictureBoxSizeMode.Zoom };
       logo.SetBounds(24, 28, 60, 60); header.Controls.Add(logo);
       // Icon.ToBitmap gives a new bitmap that the dialog owns, so it is freed when the dialog is
       // disposed.
-      Disposed += delegate { logo.Image.Dispose(); };
+      Disposed += delegate { image.Dispose(); };
       Label product = new Label { Text = "AutoCQ", Font = new Font("Segoe UI Semibold", 27), ForeColor = Color.White };
       product.SetBounds(103, 17, 465, 49); header.Controls.Add(product);
       Label presenter = new Label { Text = "Разработано ZENVERA", Font = new Font("Segoe UI Semibold", 13), ForeColor = Color.FromArgb(112, 239, 212) };

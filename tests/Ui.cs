@@ -31,32 +31,20 @@ namespace JtdxAutoCq
         }
 
         /// <summary>
-        /// Waits on a helper thread for a visible window that matches, then runs act on its own
-        /// thread; a modal window shown by the test thread is answered this way.
+        /// Answers a window that the test thread is about to show, modal ones included: a timer
+        /// on the test's own thread looks for it, so its message loop runs act.
         /// </summary>
         internal static void WhenShown(Func<Form, bool> match, Action<Form> act)
         {
-            new Thread(delegate()
+            int test = generation;
+            var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            timer.Tick += delegate
             {
-                var clock = Stopwatch.StartNew();
-                while (clock.ElapsedMilliseconds < 20000)
-                {
-                    Form form = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.Visible && f.IsHandleCreated && match(f));
-                    if (form != null) { Thread.Sleep(100); try { form.Invoke(act, form); } catch (ObjectDisposedException) { } catch (InvalidOperationException) { } return; }
-                    Thread.Sleep(50);
-                }
-            }) { IsBackground = true }.Start();
-        }
-
-        /// <summary>
-        /// Closes the next message box and hands back its text.
-        /// </summary>
-        internal static Func<string> NextMessage()
-        {
-            string text = null;
-            var done = new ManualResetEventSlim();
-            WhenShown(f => f.GetType().Name == "MessageBoxForm", f => { text = (string)Get(f, "msgbox_text"); f.Close(); done.Set(); });
-            return delegate { Pump(() => done.IsSet); return text; };
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && match(f));
+                if (test != generation || form != null) timer.Dispose();
+                if (test == generation && form != null) act(form);
+            };
+            timer.Start();
         }
 
         internal static void Pump(Func<bool> until, int milliseconds = 15000)
@@ -100,7 +88,16 @@ namespace JtdxAutoCq
         /// <summary>
         /// Closes what a test left open, so the next one can bind port 2247 again.
         /// </summary>
-        internal static void CloseAll() { foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Close(); }
+        internal static void CloseAll()
+        {
+            generation++;
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToArray()) form.Close();
+        }
+
+        /// <summary>
+        /// Each test's windows are answered only by that test's WhenShown calls.
+        /// </summary>
+        private static volatile int generation;
 
         internal static AutoCqEngine Engine(MainForm form) { return (AutoCqEngine)Get(form, "engine"); }
 

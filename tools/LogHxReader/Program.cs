@@ -39,7 +39,9 @@ namespace JtdxAutoCq
             }
             catch (Exception error)
             {
-                Console.Error.WriteLine("Не удалось прочитать журнал LogHX: " + error.Message);
+                // AutoCQ reads both streams as UTF-8, whatever the console's code page.
+                using (var message = new StreamWriter(Console.OpenStandardError(), new UTF8Encoding(false)))
+                    message.WriteLine("Не удалось прочитать журнал LogHX: " + error.Message);
                 return 1;
             }
         }
