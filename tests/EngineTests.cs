@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace JtdxAutoCq
@@ -43,6 +44,10 @@ namespace JtdxAutoCq
             Assert.Equal(new[] { "Reply" }, commands);
             Assert.Equal("CQ W2ABC FN20", replied.Message);
             Assert.Contains("Цель мониторинга W2ABC. Вызываю по CQ.", notices);
+            // A target that does not answer goes to «Пауза мониторинга».
+            engine.OnStatus(Jtdx.State("W2ABC", txEnabled: true), T0.AddSeconds(30.2));
+            engine.OnLine(Line(T0.AddSeconds(44), "Halt Tx triggered at TX: counter triggered"), T0.AddSeconds(44));
+            Assert.Equal("W2ABC", engine.Cqs.MonitorTimeouts(T0.AddSeconds(45)).Single().Call);
         }
 
         [Fact] // After the set number of unanswered CQs the engine listens out its reply period, halts, and calls a left-window station.

@@ -294,7 +294,7 @@ namespace JtdxAutoCq
             Assert.Throws<InvalidDataException>(() => LogbookHistory.Read("log.txt"));
         }
 
-        [Fact] // Job 19's rule: each logged contact matches the closest record of the same call, band and mode.
+        [Fact] // The rule behind job 19: each logged contact matches the closest record of the same call, band and mode.
         public void SessionMatchesTheClosestRecords()
         {
             var start = new DateTime(2026, 1, 15, 12, 0, 0, DateTimeKind.Utc);
