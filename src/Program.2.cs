@@ -185,9 +185,7 @@ namespace JtdxAutoCq {
             string archive = Path.Combine(directory, "AutoCQ-" + release.Version.ToString(3) + ".zip"), folder = Path.Combine(directory, "AutoCQ-" + release.Version.ToString(3));
             transport.Download(release.Address, archive, release.Size, delegate(UpdateDownloadProgress value) { last = value; progress(value); });
             progress(last.AtStage(UpdateDownloadStage.Verifying));
-            string hash;
-            using (var input = File.OpenRead(archive)) using (var sha = SHA256.Create()) hash = BitConverter.ToString(sha.ComputeHash(input)).Replace("-", "");
-            if (hash != release.Sha256) { File.Delete(archive); throw new InvalidDataException("Контрольная сумма архива не совпала. Файл удалён, повторите загрузку."); }
+            if (JtdxPatcher.HashFile(archive) != release.Sha256) { File.Delete(archive); throw new InvalidDataException("Контрольная сумма архива не совпала. Файл удалён, повторите загрузку."); }
             progress(last.AtStage(UpdateDownloadStage.Extracting));
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             System.IO.Compression.ZipFile.ExtractToDirectory(archive, folder);
