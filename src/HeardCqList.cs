@@ -141,14 +141,14 @@ namespace JtdxAutoCq
         }
 
         /// <summary>
-        /// Keeps the longer side of the first '/'. Example: "DL/K1ABC" gives 6 &lt; 2 false, so
-        /// "K1ABC". "K1ABC/P" gives 2 &lt; 5, so "K1ABC". A tie keeps the part after the slash.
+        /// Keeps the longer side of the first '/'. Example: "DL/K1ABC" gives 5 &lt; 2 false, so
+        /// "K1ABC". "K1ABC/P" gives 1 &lt; 5, so "K1ABC". A tie keeps the part after the slash.
         /// </summary>
         private static string BaseCall(string call)
         {
             var at = call.IndexOf('/');
             if (at < 0) return call;
-            return call.Length - at < at ? call.Substring(0, at) : call.Substring(at + 1);
+            return call.Length - at - 1 < at ? call.Substring(0, at) : call.Substring(at + 1);
         }
         private static string[] MessageWords(DecodedMessage decode) { return (decode.Message ?? "").TrimEnd().TrimEnd(DecodeAnnotations).ToUpperInvariant().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries); }
 

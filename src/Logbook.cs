@@ -79,7 +79,8 @@ namespace JtdxAutoCq
             socket = new System.Net.Sockets.UdpClient(System.Net.Sockets.AddressFamily.InterNetwork);
             socket.Client.ExclusiveAddressUse = true;
             // Binds to loopback only, with exclusive use so no other socket shares the port.
-            socket.Client.Bind(new IPEndPoint(IPAddress.Loopback, port));
+            // A failed bind closes the socket, since no owner holds it yet.
+            try { socket.Client.Bind(new IPEndPoint(IPAddress.Loopback, port)); } catch (System.Net.Sockets.SocketException) { socket.Close(); throw; }
             // A socket error from this control call is ignored and construction goes on.
             try { socket.Client.IOControl(-1744830452, new byte[4], null); } catch (System.Net.Sockets.SocketException) { }
         }

@@ -409,7 +409,9 @@ namespace JtdxAutoCq {
                 bridge = new UdpBridge(2247, "JTDX");
                 bridge.Error = delegate(string message) { Log("Передача в журнал: " + message); };
                 bridge.Received = new Action<QtPacket>(HandlePacket);
-                ConfigureUpstream();
+                // A saved logger host that fails to resolve, or has no IPv4 address, is only logged
+                // so the window still opens without an upstream.
+                try { ConfigureUpstream(); } catch (Net.Sockets.SocketException ex) { Log("Передача в журнал: " + ex.Message); } catch (InvalidOperationException ex) { Log("Передача в журнал: " + ex.Message); }
                 Log("Нажмите «1. Подготовить», затем запустите JTDX. При работе с LogHX используйте его значок в журнале.");
             }
             // 150 ms drives all polling; the update check below is added to the same tick.

@@ -47,6 +47,14 @@ namespace JtdxAutoCq
             Assert.Contains("UDPServerPort=2237", File.ReadAllLines(backup));
             form = Ui.Show(false);
             Assert.Equal(new IPEndPoint(IPAddress.Loopback, 2237), ((UdpBridge)Ui.Get(form, "bridge")).Upstream);
+            form.Close();
+
+            // A saved logger host with no IPv4 address leaves no upstream, and the window still opens.
+            ini = Jtdx.Profile(Ui.NewHome());
+            File.WriteAllText(ini, File.ReadAllText(ini).Replace("UDPServer=127.0.0.1", "UDPServer=::1"));
+            new SettingsManager().Prepare();
+            form = Ui.Show(false);
+            Assert.Null(((UdpBridge)Ui.Get(form, "bridge")).Upstream);
         }
 
         [Fact] // Job 5: «Восстановить прежние настройки JTDX» brings back the logger's endpoint.
