@@ -274,10 +274,9 @@ namespace JtdxAutoCq {
             // itself.
             if (!Status.Decoding && lastDecodeFinished >= next.LastHeardUtc.AddMilliseconds(500)) return false;
             if (lastCqTime != DateTime.MinValue) {
-                var slotSeconds = sessionMode == "FT4" ? 7.5 : 15d;
                 // The window is the CQ slot plus its reply slot plus 500 ms: 30.5 s for FT8 and
                 // 15.5 s for FT4, measured from the start of the CQ slot.
-                if (now < lastCqTime.AddSeconds(2 * slotSeconds + 0.5)) return true;
+                if (now < lastCqTime.AddSeconds(2 * SlotDuration.TotalSeconds + 0.5)) return true;
             }
             return false;
         }
@@ -297,7 +296,7 @@ namespace JtdxAutoCq {
             // This runs before the Armed check, so the queue and CQ list learn of logged contacts
             // even while the engine is off. The offset 12 skips "QSO logged: ". Only contacts on
             // the session band and mode are added to workedCallers.
-            if (at >= 0) { string danger = line.Substring(at + 12).Trim().Split(' ')[0]; Waiting.Complete(danger, RadioTime(line) ?? now); Cqs.Complete(danger); if (Status != null && Status.Frequency == sessionFrequency && Status.Mode == sessionMode) workedCallers.Add(CleanCall(danger)); if (Monitoring && Status.Frequency == sessionFrequency) monitorTargets.Complete(danger); }
+            if (at >= 0) { string call = line.Substring(at + 12).Trim().Split(' ')[0]; Waiting.Complete(call, RadioTime(line) ?? now); Cqs.Complete(call); if (Status != null && Status.Frequency == sessionFrequency && Status.Mode == sessionMode) workedCallers.Add(CleanCall(call)); if (Monitoring && Status.Frequency == sessionFrequency) monitorTargets.Complete(call); }
             if (!Armed) return;
             // This timestamp lets ReplyWindowComplete and LetNativeChoose treat a slot as fully
             // decoded before its end.
@@ -365,7 +364,7 @@ namespace JtdxAutoCq {
             // This halt is JTDX confirming a CQ or terminal halt the engine requested. The
             // unexplained-stop timer set when TX dropped is cancelled here.
             if (cqHaltExpected && reason.IndexOf("UDP request", StringComparison.Ordinal) >= 0) { cqHaltExpected = false; cqHaltAcknowledged = cqListening; unexplainedStop = null; return; }
-            bool finvOnAir = reason.IndexOf(": FIN, end of QSO", StringComparison.Ordinal) >= 0;
+            bool finHalt = reason.IndexOf(": FIN, end of QSO", StringComparison.Ordinal) >= 0;
             bool finished = reason.IndexOf("end of QSO", StringComparison.Ordinal) >= 0
                 || reason.IndexOf("S73, none received", StringComparison.Ordinal) >= 0
                 || reason.IndexOf("SRR73, none received", StringComparison.Ordinal) >= 0;
@@ -377,7 +376,7 @@ namespace JtdxAutoCq {
                 && (now - loggedAt).TotalSeconds < callingMargin;
             // A FIN halt counts as a native finish only if the remote final was decoded from the
             // current peer within the last two slots.
-            bool romNativeFinish = finvOnAir && receivedFinalAt != null
+            bool nativeFinish = finHalt && receivedFinalAt != null
                 && waitingCall == lastContact && now >= receivedFinalAt && now - receivedFinalAt.Value <= SlotDuration + SlotDuration;
             string haltPeer = waitingCall ?? selectedQueuedCall ?? attemptCall;
             bool busyTarget = Monitoring && BusyTargetHalt.IsMatch(reason);
@@ -393,8 +392,8 @@ namespace JtdxAutoCq {
             // while a contact exists, is handled as if the engine had ended the call.
             bool syntheticCurrent = busyCurrentTarget || nativeContact && (nativeCounter || !string.IsNullOrEmpty(lastContact));
             if (everEnabled || busyCurrentTarget)
-                if ((finished && loggedNow != false)
-                    || (finvOnAir && romNativeFinish != false)
+                if ((finished && loggedNow)
+                    || (finHalt && nativeFinish)
                     || syntheticCurrent) {
                     // A synthetic halt without a log row and without a terminal exchange is an
                     // unanswered call. The station is paused and selection continues.
@@ -498,7 +497,6 @@ namespace JtdxAutoCq {
 
         // Count only actually transmitted CQ slots.
         private void TrackCq(DateTime time, DateTime now) {
-            var slot = TimeSpan.FromSeconds(sessionMode == "FT4" ? 7.5d : 15d);
             long number = SlotNumber(time);
             // Several transmit lines inside one slot count as a single CQ.
             if (number == lastCqSlot) return;
@@ -519,7 +517,7 @@ namespace JtdxAutoCq {
                 }
                 // Only the first accepted repeat sets the deadline: two slots after the previous
                 // CQ start, which is its own TX slot plus the reply slot.
-                if (!cqListening) { due = lastCqTime.AddTicks(2 * slot.Ticks); expires = now.AddSeconds(45); }
+                if (!cqListening) { due = lastCqTime.AddTicks(2 * SlotDuration.Ticks); expires = now.AddSeconds(45); }
                 cqListening = pending = true; replyDuringCq = false;
                 Notice("JTDX начал CQ. Жду его Автовыбор или окончания передачи для продолжения поиска.");
             }
@@ -666,7 +664,7 @@ namespace JtdxAutoCq {
             if (waitingCall == peer) return;
             waitingCall = peer; received73 = false; missing73Recorded = false; terminalRadioTime = radioTime;
             // For example, FT8 with 3 periods waits 15 * 2 * 3 = 90 s from now.
-            waitUntil = now.AddSeconds((sessionMode == "FT4" ? 7.5 : 15) * 2 * sessionWaitPeriods);
+            waitUntil = now.AddSeconds(SlotDuration.TotalSeconds * 2 * sessionWaitPeriods);
             Notice("Жду 73 от " + peer + ": ответных периодов — " + sessionWaitPeriods + ".");
         }
 
