@@ -14,7 +14,7 @@ namespace JtdxAutoCq
         /// <summary>
         /// The hash of the prepared build, the one MainForm.NativeQueueHash expects.
         /// </summary>
-        const string PreparedHash = "2A41CB063463ED67C4BA30E06283661D57FF6A9BBEDA2118F0377ABF6726B6B0";
+        internal const string PreparedHash = "2A41CB063463ED67C4BA30E06283661D57FF6A9BBEDA2118F0377ABF6726B6B0";
 
         public static bool IsRunning()
         {

@@ -18,7 +18,7 @@ namespace JtdxAutoCq {
         /// Compared with JtdxPatcher.HashFile(jtdxPath) when preparing and again when starting. Any
         /// other jtdx.exe goes to SetupDialog or is refused.
         /// </summary>
-        private const string NativeQueueHash = "2A41CB063463ED67C4BA30E06283661D57FF6A9BBEDA2118F0377ABF6726B6B0";
+        private const string NativeQueueHash = JtdxPatcher.PreparedHash;
         private readonly AutoCqEngine engine = new AutoCqEngine();
         private readonly bool demo;
         private string jtdxPath;
@@ -161,7 +161,7 @@ namespace JtdxAutoCq {
             // MinValue makes the next UpdateUi redraw the timeout tab immediately instead of up to
             // a second later.
             engine.Cqs.Changed = delegate { cqUiDirty = true; nextTimeoutRefresh = DateTime.MinValue; };
-            Text = "AutoCQ · ZENVERA " + "0.9.16" + " — JTDX" + (demo ? " [ДЕМО]" : "");
+            Text = "AutoCQ · ZENVERA " + ModuleVersion + " — JTDX" + (demo ? " [ДЕМО]" : "");
             BrandUi.ApplyIcon(this);
             AutoScaleMode=AutoScaleMode.Dpi;
             Font=new Font("Segoe UI",10F);
@@ -406,9 +406,9 @@ namespace JtdxAutoCq {
                     try { CountryTable(); } catch (IOException ex) { Log(ex.Message); } catch (UnauthorizedAccessException ex) { Log(ex.Message); }
                 }
                 tail = new LogTail(settings.Profile);
-                bridge = new UdpBridge(2247, "JTDX");
+                bridge = new UdpBridge(SettingsManager.ListenPort, "JTDX");
                 bridge.Error = delegate(string message) { Log("Передача в журнал: " + message); };
-                bridge.Received = new Action<QtPacket>(HandlePacket);
+                bridge.Received = HandlePacket;
                 // A saved logger host that fails to resolve, or has no IPv4 address, is only logged
                 // so the window still opens without an upstream.
                 try { ConfigureUpstream(); } catch (Net.Sockets.SocketException ex) { Log("Передача в журнал: " + ex.Message); } catch (InvalidOperationException ex) { Log("Передача в журнал: " + ex.Message); }
@@ -443,7 +443,7 @@ namespace JtdxAutoCq {
         /// </summary>
         private Dictionary<string,string> ReportState(DateTime now){
             var o=engine.Options;
-            var values=new Dictionary<string,string>{{"connected",(client!=null&&(now-lastSeen).TotalSeconds<35).ToString()},{"armed",engine.Armed.ToString()},{"monitoring",engine.Monitoring.ToString()},{"finishing",engine.Finishing.ToString()},{"awaiting73",engine.Awaiting73.ToString()},{"waitingCall",engine.WaitingCall??""},{"loggedQso",engine.LoggedCount.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"wait73Periods",o.Wait73Periods.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"callAttempts",o.CallAttempts.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"runMinutes",o.RunMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"queueMinutes",o.QueueMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"cqAttemptsBeforeSearch",o.CqAttemptsBeforeSearch.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"switchPeriodMinutes",o.SwitchPeriodMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"searchEnabled",o.SearchEnabled.ToString()},{"priorityAfter73",o.PriorityAfter73.ToString()},{"excludedDxcc",string.Join(", ",o.ExcludedDxcc)},{"priorityDxcc",string.Join(", ",o.PriorityDxcc)},{"monitorDxcc",string.Join(", ",o.MonitorDxcc)},{"monitorCalls",string.Join(", ",o.MonitorCalls)},{"monitorMasks",string.Join(", ",o.MonitorMasks)},{"queue",string.Join("\n",System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(engine.Waiting.Rows,80),delegate(WaitingStation row){return row.Call+" "+(row.PauseReason??"");}))}};
+            var values=new Dictionary<string,string>{{"connected",(client!=null&&(now-lastSeen).TotalSeconds<35).ToString()},{"armed",engine.Armed.ToString()},{"monitoring",engine.Monitoring.ToString()},{"finishing",engine.Finishing.ToString()},{"awaiting73",engine.Awaiting73.ToString()},{"waitingCall",engine.WaitingCall??""},{"loggedQso",engine.LoggedCount.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"wait73Periods",o.Wait73Periods.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"callAttempts",o.CallAttempts.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"runMinutes",o.RunMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"queueMinutes",o.QueueMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"cqAttemptsBeforeSearch",o.CqAttemptsBeforeSearch.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"switchPeriodMinutes",o.SwitchPeriodMinutes.ToString(System.Globalization.CultureInfo.InvariantCulture)},{"searchEnabled",o.SearchEnabled.ToString()},{"priorityAfter73",o.PriorityAfter73.ToString()},{"excludedDxcc",string.Join(", ",o.ExcludedDxcc)},{"priorityDxcc",string.Join(", ",o.PriorityDxcc)},{"monitorDxcc",string.Join(", ",o.MonitorDxcc)},{"monitorCalls",string.Join(", ",o.MonitorCalls)},{"monitorMasks",string.Join(", ",o.MonitorMasks)},{"queue",string.Join("\n",engine.Waiting.Rows.Take(80).Select(delegate(WaitingStation row){return row.Call+" "+(row.PauseReason??"");}))}};
             if(engine.Status!=null){
                 var s=engine.Status;
                 values.Add("frequencyHz",s.Frequency.ToString(System.Globalization.CultureInfo.InvariantCulture));values.Add("mode",s.Mode??"");values.Add("dxCall",s.DxCall??"");values.Add("operatorCall",s.DeCall??"");
@@ -451,7 +451,7 @@ namespace JtdxAutoCq {
             }
             // The keys are copied first because assigning into the dictionary while enumerating
             // Keys would throw. Every value is cut to 4096 characters.
-            foreach(string key in System.Linq.Enumerable.ToArray(values.Keys))if(values[key].Length>4096)values[key]=values[key].Substring(0,4096);
+            foreach(string key in values.Keys.ToArray())if(values[key].Length>4096)values[key]=values[key].Substring(0,4096);
             return values;
         }
 
@@ -751,22 +751,18 @@ namespace JtdxAutoCq {
                 waitingView.Items.Clear();
                 int number=0;
                 foreach(WaitingStation row in engine.Waiting.Rows){
-                    DecodedMessage decode=row.Decode;
-                    DateTime heard=row.LastHeardUtc;
-                    ulong frequency=row.Frequency;
-                    string mode=row.Mode;
                     string state=WaitingState(row);
                     var item=new ListViewItem((++number).ToString());
                     item.Tag=row.Call;
                     item.SubItems.Add(row.Call);
                     item.SubItems.Add(state);
                     // Signed SNR: 5 → "+5", −12 → "−12", 0 → "0".
-                    item.SubItems.Add(decode==null?"":decode.Snr.ToString("+0;-0;0"));
-                    item.SubItems.Add(decode==null?"":decode.DeltaFrequency.ToString());
-                    item.SubItems.Add(heard==DateTime.MinValue?"":heard.ToLocalTime().ToString("HH:mm:ss"));
+                    item.SubItems.Add(row.Decode==null?"":row.Decode.Snr.ToString("+0;-0;0"));
+                    item.SubItems.Add(row.Decode==null?"":row.Decode.DeltaFrequency.ToString());
+                    item.SubItems.Add(row.LastHeardUtc==DateTime.MinValue?"":row.LastHeardUtc.ToLocalTime().ToString("HH:mm:ss"));
                     // Hz to MHz in the current culture: 14074000 → "14.074000 / FT8", or
                     // "14,074000" where comma is the decimal separator.
-                    item.SubItems.Add(frequency==0?"":(frequency/1000000.0).ToString("F6")+" / "+mode);
+                    item.SubItems.Add(row.Frequency==0?"":(row.Frequency/1000000.0).ToString("F6")+" / "+row.Mode);
                     // Paused rows are brown and take precedence over the green of a running QSO.
                     if(!string.IsNullOrEmpty(row.PauseReason))item.ForeColor=Color.FromArgb(130,80,30);
                     else if(state=="Идёт QSO")item.ForeColor=Color.FromArgb(20,115,50);
@@ -1594,9 +1590,9 @@ namespace JtdxAutoCq {
         private void ShowSessionSummary(){
             OperatingSession session=engine.Session??preferences.LastSession;
             if(session==null)throw new InvalidOperationException("Запустите автомат или мониторинг, чтобы появились итоги сеанса.");
-            string file=PrimaryLogbook();EventHandler load=null;
+            string file=PrimaryLogbook();
             using(var dialog=new SessionSummaryDialog(session.Snapshot())){
-                dialog.Shown+=load=delegate{ReadLogbook(file,delegate(LogbookHistory history,Exception error){if(!dialog.IsDisposed)dialog.Fill(history,LogbookName(file),error);});};
+                dialog.Shown+=delegate{ReadLogbook(file,delegate(LogbookHistory history,Exception error){if(!dialog.IsDisposed)dialog.Fill(history,LogbookName(file),error);});};
                 dialog.ShowDialog(this);
             }
         }

@@ -14,7 +14,7 @@ namespace JtdxAutoCq
         /// </summary>
         public static string FindJtdx(string preferred)
         {
-            foreach (var candidate in new[] { preferred, "C:\\JTDX64\\160-32A-rc10\\bin\\jtdx.exe", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "JTDX\\bin\\jtdx.exe"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "JTDX64\\bin\\jtdx.exe") })
+            foreach (var candidate in new[] { preferred, MainForm.DefaultJtdxPath, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "JTDX\\bin\\jtdx.exe"), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "JTDX64\\bin\\jtdx.exe") })
                 if (!string.IsNullOrEmpty(candidate) && File.Exists(candidate)) return Path.GetFullPath(candidate);
             // Both hives and both registry views are searched. A location that denies access is
             // skipped.
@@ -45,7 +45,7 @@ namespace JtdxAutoCq
                     }
                     catch (UnauthorizedAccessException) { }
                     catch (System.Security.SecurityException) { }
-            return "C:\\JTDX64\\160-32A-rc10\\bin\\jtdx.exe";
+            return MainForm.DefaultJtdxPath;
         }
 
         /// <summary>
@@ -70,7 +70,7 @@ namespace JtdxAutoCq
                     if (elevated.ExitCode != 0) throw new IOException("Windows не разрешил подготовку JTDX. Проверьте путь и повторите.");
                 }
                 // Success is confirmed by the file hash, not by the exit code alone.
-                if (JtdxPatcher.HashFile(file) != "2A41CB063463ED67C4BA30E06283661D57FF6A9BBEDA2118F0377ABF6726B6B0") throw new IOException("Подготовка JTDX не завершилась.");
+                if (JtdxPatcher.HashFile(file) != JtdxPatcher.PreparedHash) throw new IOException("Подготовка JTDX не завершилась.");
             }
             finally { try { if (File.Exists(patch)) File.Delete(patch); Directory.Delete(temporary); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
         }
