@@ -64,7 +64,7 @@ namespace JtdxAutoCq
             // profile.
             profiles.SelectedIndexChanged += delegate { if (Selected != null) name.Text = Selected.Name; RefreshStatus(); };
             name.TextChanged += delegate { RefreshStatus(); };
-            RefreshList(System.Linq.Enumerable.FirstOrDefault(saved));
+            RefreshList(saved.FirstOrDefault());
         }
         /// <summary>
         /// List positions match saved because RefreshList always rebuilds the items from saved in
@@ -75,10 +75,10 @@ namespace JtdxAutoCq
         /// The name is trimmed and compared case-insensitively, so " Home" and "home" refer to the
         /// same profile.
         /// </summary>
-        private OperatorProfile Named { get { return System.Linq.Enumerable.FirstOrDefault(saved, item => string.Equals(item.Name, name.Text.Trim(), StringComparison.OrdinalIgnoreCase)); } }
+        private OperatorProfile Named { get { return saved.FirstOrDefault(item => string.Equals(item.Name, name.Text.Trim(), StringComparison.OrdinalIgnoreCase)); } }
         private void RefreshList(OperatorProfile select)
         {
-            profiles.Items.Clear(); profiles.Items.AddRange(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select<OperatorProfile, object>(saved, profile => profile.Name)));
+            profiles.Items.Clear(); profiles.Items.AddRange(saved.Select<OperatorProfile, object>(profile => profile.Name).ToArray());
             // IndexOf returns -1 when select is not in saved, which leaves nothing selected.
             profiles.SelectedIndex = select == null ? -1 : saved.IndexOf(select);
             RefreshStatus();
@@ -141,7 +141,7 @@ namespace JtdxAutoCq
             this.table = table; this.history = history; this.options = options; this.own = own;
             LabelAt("Журнал · " + source, 23, 56, 641, 26);
             LabelAt("Диапазон", 23, 90, 127, 22); LabelAt("Поиск по стране или префиксу", 166, 90, 498, 22);
-            band.Items.AddRange(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Cast<object>(JtdxAdif.BandNames)));
+            band.Items.AddRange(JtdxAdif.BandNames.Cast<object>().ToArray());
             // A band that is not in the known list falls back to 20m.
             band.SelectedItem = JtdxAdif.BandNames.Contains(initialBand) ? initialBand : "20m";
             Place(band, 23, 115, 126, 327); Place(search, 166, 115, 500, 28); Place(countries, 166, 157, 500, 285);
@@ -172,20 +172,18 @@ namespace JtdxAutoCq
                 var worked = history.WorkedDxcc(table, (string)band.SelectedItem, own, null);
                 // Grouping by prefix keeps only the first country for each prefix, so every prefix
                 // is offered once, sorted by name.
-                var available = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OrderBy(
-                    System.Linq.Enumerable.Select(
-                        System.Linq.Enumerable.GroupBy(System.Linq.Enumerable.Where(table.Countries, country =>
-                            !worked.Contains(country.Prefix) &&
-                            !System.Linq.Enumerable.Contains(options.ExcludedDxcc, country.Prefix) &&
-                            !System.Linq.Enumerable.Contains(options.MonitorDxcc, country.Prefix)), country => country.Prefix),
-                        group => System.Linq.Enumerable.First(group)), country => country.Name));
+                var available = table.Countries.Where(country =>
+                        !worked.Contains(country.Prefix) &&
+                        !options.ExcludedDxcc.Contains(country.Prefix) &&
+                        !options.MonitorDxcc.Contains(country.Prefix))
+                    .GroupBy(country => country.Prefix).Select(group => group.First()).OrderBy(country => country.Name).ToArray();
                 countries.Items.Clear();
                 string term = search.Text.Trim();
                 // Names match culture-aware and prefixes ordinally, both ignoring case. An empty
                 // term matches every country because IndexOf("") is 0.
                 Func<DxccCountry, bool> visible = country => country.Name.IndexOf(term, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
                     country.Prefix.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0;
-                foreach (var country in System.Linq.Enumerable.Where(available, visible))
+                foreach (var country in available.Where(visible))
                     countries.Items.Add(new CountryItem(country), chosen.Contains(country.Prefix));
                 // The count is of all available countries, not only those the search shows.
                 count.Text = "Доступно для добавления · " + available.Length + "   |   Связи уже есть · " + worked.Count;
