@@ -124,9 +124,9 @@ public sealed class IniFile { // сохраняет остальное соде�
       if (value == null) return;
       // A new key goes right after its section header. A missing section is appended after a blank
       // line.
-      int s = lines.FindIndex(s0 => s0.Trim() == "[" + section + "]");
-      if (s < 0) { lines.Add(""); lines.Add("[" + section + "]"); lines.Add(key + "=" + value); }
-      else lines.Insert(s + 1, key + "=" + value);
+      int header = lines.FindIndex(line => line.Trim() == "[" + section + "]");
+      if (header < 0) { lines.Add(""); lines.Add("[" + section + "]"); lines.Add(key + "=" + value); }
+      else lines.Insert(header + 1, key + "=" + value);
    }
    public void Save(string path) {
       string temporary = path + ".autocq.tmp";
