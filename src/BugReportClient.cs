@@ -335,7 +335,7 @@ namespace JtdxAutoCq
     /// </summary>
     static class BugReportClient
         {
-        const string Issues = "https://github.com/zenvera/jtdx-autocq/issues/new";
+        internal const string Issues = "https://github.com/zenvera/jtdx-autocq/issues/new";
 
         /// <summary>
         /// AUTOCQ_REPORTS_URL, when set, points reports at another server.
@@ -632,7 +632,7 @@ namespace JtdxAutoCq
                 if (url == null)
                     {
                     Clipboard.SetText(DraftBody());
-                    url = "https://github.com/zenvera/jtdx-autocq/issues/new?title=" + Uri.EscapeDataString(subject.Text.Trim());
+                    url = BugReportClient.Issues + "?title=" + Uri.EscapeDataString(subject.Text.Trim());
                     status.Text = githubNumber + Environment.NewLine + "Описание скопировано. Вставьте его в черновик GitHub (Ctrl+V).";
                     }
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
