@@ -299,7 +299,7 @@ namespace JtdxAutoCq {
         void Run(Func<Action<UpdateDownloadProgress>, object> action, Action<object> complete, bool reportProgress) {
             // All buttons stay disabled until the worker completes. Clearing the last report stops
             // the timer from redrawing the previous run's numbers.
-            check.Enabled = download.Enabled = install.Enabled = false; progress.Value = 0; progress.Style = System.Windows.Forms.ProgressBarStyle.Continuous; transferDetails.Text = ""; lastDownloadProgress = null;
+            check.Enabled = download.Enabled = install.Enabled = false; progress.Value = 0; progress.Style = ProgressBarStyle.Continuous; transferDetails.Text = ""; lastDownloadProgress = null;
             if (reportProgress) { downloadClock.Restart(); progressTimer.Start(); }
             var worker = new BackgroundWorker { WorkerReportsProgress = reportProgress };
             // The integer passed to the worker is only a coarse percent. The full progress object
@@ -311,7 +311,7 @@ namespace JtdxAutoCq {
             worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs e) {
                 if (IsDisposed) { worker.Dispose(); return; }
                 progressTimer.Stop(); downloadClock.Stop();
-                progress.Style = System.Windows.Forms.ProgressBarStyle.Continuous; check.Enabled = true;
+                progress.Style = ProgressBarStyle.Continuous; check.Enabled = true;
                 // After a failure, downloading is offered again only for a newer release. Install
                 // stays disabled.
                 if (e.Error != null) { notice.Text = e.Error is WebException ? "Не удалось связаться с GitHub. Проверьте интернет и повторите проверку." : e.Error.Message; download.Enabled = release != null && release.Version > client.CurrentVersion; }
@@ -366,7 +366,7 @@ namespace JtdxAutoCq {
             // the visible clock while preserving the last verified byte count
             // and refuse to invent speed/ETA until real bytes are measured.
             if (reported.Stage == UpdateDownloadStage.Downloading) reported = new UpdateDownloadProgress(reported.Stage, reported.ReceivedBytes, reported.TotalBytes, reported.Elapsed + waiting);
-            progress.Style = System.Windows.Forms.ProgressBarStyle.Continuous;
+            progress.Style = ProgressBarStyle.Continuous;
             // This relies on enum order: every stage from Verifying onward shows a full bar.
             progress.Value = reported.Stage >= UpdateDownloadStage.Verifying ? 100 : reported.Percent ?? 0;
             // The dialog's own clock is preferred. The reported elapsed time is used only when
