@@ -949,7 +949,7 @@ namespace JtdxAutoCq {
                 manual = false; manualCq = null;
             }
             // A fresh monitor candidate is taken only from targets not yet tried or worked.
-            if (!manual) candidate = Cqs.Next(now, CanCall, true, prior => IsMonitorCandidate(prior, now), true);
+            if (!manual) candidate = Cqs.Next(now, CanCall, true, station => IsMonitorCandidate(station, now), true);
             if (candidate == null) return;
             loggedCall = null; ResetContact();
             manualCq = null;
