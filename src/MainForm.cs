@@ -462,8 +462,7 @@ namespace JtdxAutoCq {
         /// </summary>
         private void ShowUpdates(){
             string directory=demo?Path.Combine(Path.GetTempPath(),"AutoCQ-demo-updates"):settings.StateDirectory;
-            var dialog=new UpdateDialog(updateClient,preferences,preferenceStore,directory,jtdxPath,demo,delegate{engine.Stop("Установка обновления. Автомат выключен.",true);Close();},availableUpdate);
-            try{dialog.ShowDialog(this);}finally{if(dialog!=null)dialog.Dispose();}
+            using(var dialog=new UpdateDialog(updateClient,preferences,preferenceStore,directory,jtdxPath,demo,delegate{engine.Stop("Установка обновления. Автомат выключен.",true);Close();},availableUpdate))dialog.ShowDialog(this);
             if(!preferences.AutomaticUpdates)nextAutomaticUpdate=DateTime.MaxValue;
             else if(nextAutomaticUpdate==DateTime.MaxValue)nextAutomaticUpdate=DateTime.UtcNow.AddSeconds(3);
         }
