@@ -351,7 +351,7 @@ namespace JtdxAutoCq
             // exactly against the cleaned, upper-case station call, and a null mode accepts every
             // mode.
             return new HashSet<string>(contacts
-                .Where(qso => string.IsNullOrEmpty(qso.Station) || qso.Station == ownCall)
+                .Where(qso => qso.BelongsTo(ownCall))
                 .Where(qso => string.Equals(qso.Band, band, StringComparison.OrdinalIgnoreCase))
                 .Where(qso => mode == null || string.Equals(qso.Mode, mode, StringComparison.OrdinalIgnoreCase))
                 .Select(qso => qso.Call));
