@@ -393,7 +393,7 @@ namespace JtdxAutoCq {
             bool syntheticCurrent = busyCurrentTarget || nativeContact && (nativeCounter || !string.IsNullOrEmpty(lastContact));
             if (everEnabled || busyCurrentTarget)
                 if ((finished && loggedNow)
-                    || (finHalt && nativeFinish)
+                    || nativeFinish
                     || syntheticCurrent) {
                     // A synthetic halt without a log row and without a terminal exchange is an
                     // unanswered call. The station is paused and selection continues.
